@@ -1251,6 +1251,20 @@ namespace MyMailFinder
             e.Handled = true;
         }
 
+        private static T? FindVisualChild<T>(DependencyObject parent) where T : DependencyObject
+        {
+            for (int i = 0; i < VisualTreeHelper.GetChildrenCount(parent); i++)
+            {
+                var child = VisualTreeHelper.GetChild(parent, i);
+                if (child is T match)
+                    return match;
+                var descendant = FindVisualChild<T>(child);
+                if (descendant != null)
+                    return descendant;
+            }
+            return null;
+        }
+
         private async void DeleteSelectedEmails()
         {
             var selected = lstEmails.SelectedItems.Cast<Email>().ToList();

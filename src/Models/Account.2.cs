@@ -4,7 +4,7 @@ using System.Linq;
 
 namespace MyMailFinder.Models
 {
-    public class Account
+    public partial class Account
     {
         public long Id { get; set; }
         public string EmailAddress { get; set; } = string.Empty;
@@ -69,8 +69,9 @@ namespace MyMailFinder.Models
             // returns null.
             if (domain == null) return null;
             // The explicit nullable cast lets both branches of the conditional share the type
-            // (string, int)?.
-            return KnownProviders.TryGetValue(domain, out var preset) ? preset : (((string, int)?)null);
+            // (string, int)?. Domains missing from KnownProviders are looked up in ProviderDefaults.
+            return KnownProviders.TryGetValue(domain, out var preset) || ProviderDefaults.TryGetValue(domain, out preset)
+                ? preset : (((string, int)?)null);
         }
 
         public string AccountColor { get; set; } = "#1565C0";

@@ -3,27 +3,8 @@ using System.Linq;
 
 namespace MyMailFinder.Models
 {
-    public enum AuthType { Password, OAuth2 }
-
-    public class Account
+    public partial class Account
     {
-        public int Id { get; set; }
-        public string? EmailAddress { get; set; }
-        public string? DisplayName { get; set; }
-        public string? ImapServer { get; set; }
-        /// <summary>
-        /// 993 matches the default port in the dialog's port box.
-        /// </summary>
-        public int ImapPort { get; set; } = 993;
-        public bool UseSsl { get; set; } = true;
-        public string? ImapUsername { get; set; }
-        public AuthType AuthType { get; set; } = AuthType.Password;
-        public string? EncryptedCredential { get; set; }
-        public string? FoldersToSync { get; set; }
-        public string? AccountColor { get; set; }
-        public bool IsActive { get; set; } = true;
-        public string? LastSyncAt { get; set; }
-
         /// <summary>
         /// Keys are lowercase mail domains, since DetectProvider lowercases before lookup. A new
         /// provider needs an exact-domain entry; subdomains do not match.
@@ -53,13 +34,5 @@ namespace MyMailFinder.Models
             ["protonmail.com"] = ("127.0.0.1", 1143),
             ["proton.me"] = ("127.0.0.1", 1143),
         };
-
-        public static (string Server, int Port)? DetectProvider(string? email)
-        {
-            if (string.IsNullOrWhiteSpace(email) || !email.Contains('@'))
-                return null;
-            var domain = email.Split('@').Last().ToLower();
-            return ProviderDefaults.TryGetValue(domain, out var val) ? val : null;
-        }
     }
 }

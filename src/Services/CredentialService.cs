@@ -25,15 +25,23 @@ namespace MyMailFinder.Services
         }
 
         /// <summary>
-        /// Throws on malformed Base64 or on data protected by another user or entropy.
+        /// Throws on malformed Base64. Data protected by another user or entropy gives an empty
+        /// string instead of throwing.
         /// </summary>
         public static string Decrypt(string? cipherBase64)
         {
             if (string.IsNullOrEmpty(cipherBase64))
                 return string.Empty;
             var cipherBytes = Convert.FromBase64String(cipherBase64);
-            var plainBytes = ProtectedData.Unprotect(cipherBytes, _entropy, DataProtectionScope.CurrentUser);
-            return Encoding.UTF8.GetString(plainBytes);
+            try
+            {
+                var plainBytes = ProtectedData.Unprotect(cipherBytes, _entropy, DataProtectionScope.CurrentUser);
+                return Encoding.UTF8.GetString(plainBytes);
+            }
+            catch (CryptographicException)
+            {
+                return string.Empty;
+            }
         }
     }
 }
