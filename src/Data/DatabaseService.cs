@@ -132,7 +132,7 @@ public class DatabaseService : IEmailRepository, IDisposable
 
         // ── FTS integrity check ────────────────────────────────────────────
         // Detect an old FTS structure (e.g. missing AttachmentText column)
-        // by attempting a SELECT on a new column. If the SELECT fails, DROP the
+        // by looking for a new column. If it is missing, DROP the
         // old FTS structure and rebuild it.
         bool ftsCheckFailed = false;
         // The FTS5 table is rebuilt from scratch whenever it lacks a column the current schema
@@ -140,9 +140,7 @@ public class DatabaseService : IEmailRepository, IDisposable
         // only on the next start.
         try
         {
-            using var colCheck = _connection!.CreateCommand();
-            colCheck.CommandText = "SELECT AttachmentText FROM EmailsFts LIMIT 1;";
-            colCheck.ExecuteScalar();
+            ftsCheckFailed = !FtsHasColumn("AttachmentText");
         }
         catch
         {
@@ -166,9 +164,7 @@ public class DatabaseService : IEmailRepository, IDisposable
         bool notesCheckFailed = false;
         try
         {
-            using var cmd = _connection!.CreateCommand();
-            cmd.CommandText = "SELECT Notes FROM EmailsFts LIMIT 1;";
-            cmd.ExecuteScalar();
+            notesCheckFailed = !FtsHasColumn("Notes");
         }
         catch { notesCheckFailed = true; }
 
@@ -281,6 +277,18 @@ public class DatabaseService : IEmailRepository, IDisposable
         catch (Exception)
         {
         }
+    }
+
+    /// <summary>
+    /// Looks the column up in the FTS table's own column list. A SELECT on an FTS column would read
+    /// the content table Emails, which has no attachment columns, and so fail on every database.
+    /// </summary>
+    private bool FtsHasColumn(string column)
+    {
+        using var cmd = _connection!.CreateCommand();
+        cmd.CommandText = "SELECT COUNT(*) FROM pragma_table_info('EmailsFts') WHERE name = @Column;";
+        cmd.Parameters.AddWithValue("@Column", column);
+        return Convert.ToInt64(cmd.ExecuteScalar()) > 0;
     }
 
     /// <summary>
