@@ -44,11 +44,13 @@ public sealed class Archive : IDisposable
     public EmlParserService Parser { get; } = new();
     public EmailImportService Importer { get; }
     public string Storage => Dir.File("EML");
+    public string DatabasePath { get; }
     public long ManualAccountId { get; }
 
     public Archive(string databaseFile = "mail.db")
     {
-        Db = new DatabaseService(Dir.File(databaseFile));
+        DatabasePath = Dir.File(databaseFile);
+        Db = new DatabaseService(DatabasePath);
         Db.Initialize();
         Importer = new EmailImportService(Db, Parser, Storage);
         ManualAccountId = Db.InsertAccount(new Account
