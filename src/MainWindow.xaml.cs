@@ -1037,6 +1037,7 @@ namespace MyMailFinder
                 App.Database.Initialize();
                 App.Importer = new EmailImportService(App.Database, App.Parser, AppConfig.EmlStoragePath);
                 App.License = new LicenseService(AppConfig.ApiBaseUrl);
+                await App.License.GetStatusAsync();
 
                 _syncService = new ImapSyncService(App.Database, App.Parser, AppConfig.EmlStoragePath);
             }

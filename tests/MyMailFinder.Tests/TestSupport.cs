@@ -17,6 +17,10 @@ internal static class TestEnvironment
     {
         var root = Directory.CreateTempSubdirectory("mmf-tests-").FullName;
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", root);
+        AppDomain.CurrentDomain.ProcessExit += (_, _) =>
+        {
+            try { Directory.Delete(root, true); } catch { }
+        };
     }
 }
 
