@@ -91,8 +91,9 @@ public class ImapSyncTests : IAsyncLifetime
         Assert.All(mails.Where(m => m.Folder == "INBOX"), m => Assert.Equal(EmailDirection.Incoming, m.Direction));
         Assert.All(mails, m =>
         {
-            Assert.Contains($"_ID-{m.Id:D8} - ", m.EmlFileName);
-            Assert.True(File.Exists(Path.Combine(archive.Storage, m.EmlFileName)));
+            var stored = archive.Parser.ParseEmlFile(Path.Combine(archive.Storage, m.EmlFileName), account.Id, account.EmailAddress);
+            stored.Id = m.Id;
+            Assert.Equal(stored.GenerateFileNameWithId(), m.EmlFileName);
         });
         var withAttachment = Assert.Single(mails, m => m.HasAttachments);
         Assert.Equal("plan.txt", Assert.Single(archive.Db.GetAttachmentsByEmailId(withAttachment.Id)).FileName);
