@@ -19,7 +19,6 @@ namespace System.Security.Cryptography
 
         public static byte[] Protect(byte[] userData, byte[]? optionalEntropy, DataProtectionScope scope)
         {
-            ArgumentNullException.ThrowIfNull(userData);
             var nonce = RandomNumberGenerator.GetBytes(NonceSize);
             var result = new byte[NonceSize + TagSize + userData.Length];
             using var aes = new AesGcm(UserKey.Value, TagSize);
@@ -31,7 +30,6 @@ namespace System.Security.Cryptography
 
         public static byte[] Unprotect(byte[] encryptedData, byte[]? optionalEntropy, DataProtectionScope scope)
         {
-            ArgumentNullException.ThrowIfNull(encryptedData);
             if (encryptedData.Length < NonceSize + TagSize)
                 throw new CryptographicException("The data is not protected data.");
             var plain = new byte[encryptedData.Length - NonceSize - TagSize];

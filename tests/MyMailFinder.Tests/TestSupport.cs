@@ -51,9 +51,9 @@ public sealed class Archive : IDisposable
     public string DatabasePath { get; }
     public long ManualAccountId { get; }
 
-    public Archive(string databaseFile = "mail.db")
+    public Archive()
     {
-        DatabasePath = Dir.File(databaseFile);
+        DatabasePath = Dir.File("mail.db");
         Db = new DatabaseService(DatabasePath);
         Db.Initialize();
         Importer = new EmailImportService(Db, Parser, Storage);
