@@ -1059,9 +1059,9 @@ public class DatabaseService : IEmailRepository, IDisposable
         if (reader.Read())
         {
             stats.TotalEmails = reader.GetInt64(0);
-            stats.IncomingCount = reader.GetInt64(1);
-            stats.OutgoingCount = reader.GetInt64(2);
-            stats.WithAttachments = reader.GetInt64(3);
+            stats.IncomingCount = reader.IsDBNull(1) ? 0 : reader.GetInt64(1);
+            stats.OutgoingCount = reader.IsDBNull(2) ? 0 : reader.GetInt64(2);
+            stats.WithAttachments = reader.IsDBNull(3) ? 0 : reader.GetInt64(3);
             stats.AccountCount = reader.GetInt64(4);
             // Dates are stored as "o" round-trip strings. DateTime.Parse reads them back into the
             // local time of the current culture.
@@ -1360,8 +1360,9 @@ public class DatabaseService : IEmailRepository, IDisposable
                 LEFT JOIN Accounts a ON a.Id = e.AccountId
                 WHERE e.MessageId  IN (SELECT value FROM json_each(@Ids))
                    OR e.InReplyTo  IN (SELECT value FROM json_each(@Ids))
-                   OR e.MessageId  IN (
-                        SELECT value FROM json_each(@Ids)
+                   OR EXISTS (
+                        SELECT 1 FROM json_each(@Ids) r
+                        WHERE instr(' ' || e.[References] || ' ', ' ' || r.value || ' ') > 0
                    )
                    OR (
                         @CleanSubject != ''

@@ -98,6 +98,16 @@ public class SearchTests
     }
 
     [Fact]
+    public void AFreshArchiveCountsZeroAndHasNoDates()
+    {
+        using var archive = new Archive();
+        var stats = archive.Db.GetStats();
+        Assert.Equal((0, 0, 0, 0, 0), (stats.TotalEmails, stats.IncomingCount, stats.OutgoingCount, stats.WithAttachments, stats.AccountCount));
+        Assert.Null(stats.OldestDate);
+        Assert.Null(stats.NewestDate);
+    }
+
+    [Fact]
     public void TheEmptySearchShowsTheNewestMailsAndTheStatusBarCountsThem()
     {
         using var archive = new Archive();
@@ -127,7 +137,7 @@ public class SearchTests
             messageId: "c1@x", references: "a1@x");
         Store(archive, "carl@example.com", "ich@firma.de", "Rechnung", "Betrag", new DateTime(2024, 1, 5));
 
-        Assert.Equal(new[] { start.Id, answer.Id, forward.Id }, archive.Db.GetThread(start).Select(e => e.Id));
+        Assert.Equal(new[] { start.Id, answer.Id, forward.Id, followUp.Id }, archive.Db.GetThread(start).Select(e => e.Id));
         Assert.Equal(new[] { start.Id, answer.Id, followUp.Id }, archive.Db.GetThread(followUp).Select(e => e.Id));
     }
 }
