@@ -132,15 +132,17 @@ public class DatabaseService : IEmailRepository, IDisposable
 
         // ── FTS integrity check ────────────────────────────────────────────
         // Detect an old FTS structure (e.g. missing AttachmentText column)
-        // by looking for a new column. If it is missing, DROP the
-        // old FTS structure and rebuild it.
+        // by looking for a new column, or for Emails triggers that index '' for the
+        // attachment columns. If so, DROP the old FTS structure and rebuild it.
         bool ftsCheckFailed = false;
         // The FTS5 table is rebuilt from scratch whenever it lacks a column the current schema
         // expects. Each check returns after a rebuild, so the later checks and the dedup steps run
         // only on the next start.
         try
         {
-            ftsCheckFailed = !FtsHasColumn("AttachmentText");
+            using var triggerCmd = _connection!.CreateCommand();
+            triggerCmd.CommandText = "SELECT COUNT(*) FROM sqlite_master WHERE type = 'trigger' AND name = 'Emails_au' AND sql LIKE '%Attachments%';";
+            ftsCheckFailed = !FtsHasColumn("AttachmentText") || Convert.ToInt64(triggerCmd.ExecuteScalar()) == 0;
         }
         catch
         {
@@ -428,7 +430,13 @@ public class DatabaseService : IEmailRepository, IDisposable
                     tokenize='unicode61 remove_diacritics 2'
                 );");
 
-        // Triggers to keep FTS in sync
+        // Triggers to keep FTS in sync. An external-content FTS5 table only removes tokens when the
+        // 'delete' row carries the values that were indexed, so every entry holds the attachment
+        // columns as RebuildFtsIndex writes them: all file names, and the text of the attachments
+        // whose OcrStatus is 'Done'.
+        static string Names(string id) => $"COALESCE((SELECT GROUP_CONCAT(a.FileName, ' ') FROM Attachments a WHERE a.EmailId = {id}), '')";
+        static string Text(string id) => $"COALESCE((SELECT GROUP_CONCAT(COALESCE(a.ExtractedText, ''), ' ') FROM Attachments a WHERE a.EmailId = {id} AND a.OcrStatus = 'Done'), '')";
+
         ExecuteNonQuery(@"
                 CREATE TRIGGER IF NOT EXISTS Emails_ai AFTER INSERT ON Emails BEGIN
                     INSERT INTO EmailsFts(rowid, Subject, BodyText, SenderName, SenderAddress,
@@ -437,25 +445,47 @@ public class DatabaseService : IEmailRepository, IDisposable
                             new.ToAddresses, '', '', new.Notes);
                 END;");
 
-        ExecuteNonQuery(@"
+        ExecuteNonQuery($@"
                 CREATE TRIGGER IF NOT EXISTS Emails_ad AFTER DELETE ON Emails BEGIN
                     INSERT INTO EmailsFts(EmailsFts, rowid, Subject, BodyText, SenderName,
                                          SenderAddress, ToAddresses, AttachmentNames, AttachmentText, Notes)
                     VALUES ('delete', old.Id, old.Subject, old.BodyText, old.SenderName,
-                            old.SenderAddress, old.ToAddresses, '', '', old.Notes);
+                            old.SenderAddress, old.ToAddresses, {Names("old.Id")}, {Text("old.Id")}, old.Notes);
                 END;");
 
-        ExecuteNonQuery(@"
+        ExecuteNonQuery($@"
                 CREATE TRIGGER IF NOT EXISTS Emails_au AFTER UPDATE ON Emails BEGIN
                     INSERT INTO EmailsFts(EmailsFts, rowid, Subject, BodyText, SenderName,
                                          SenderAddress, ToAddresses, AttachmentNames, AttachmentText, Notes)
                     VALUES ('delete', old.Id, old.Subject, old.BodyText, old.SenderName,
-                            old.SenderAddress, old.ToAddresses, '', '', old.Notes);
+                            old.SenderAddress, old.ToAddresses, {Names("old.Id")}, {Text("old.Id")}, old.Notes);
                     INSERT INTO EmailsFts(rowid, Subject, BodyText, SenderName, SenderAddress,
                                          ToAddresses, AttachmentNames, AttachmentText, Notes)
                     VALUES (new.Id, new.Subject, new.BodyText, new.SenderName, new.SenderAddress,
-                            new.ToAddresses, '', '', new.Notes);
+                            new.ToAddresses, {Names("new.Id")}, {Text("new.Id")}, new.Notes);
                 END;");
+
+        // A change to an attachment takes its email's entry out before the change and puts it
+        // back after it, so the entry follows the attachments too.
+        foreach (var (change, before, after) in new[] { ("INSERT", "new", "new"), ("UPDATE", "old", "new"), ("DELETE", "old", "old") })
+        {
+            ExecuteNonQuery($@"
+                CREATE TRIGGER IF NOT EXISTS Attachments_b{char.ToLowerInvariant(change[0])} BEFORE {change} ON Attachments BEGIN
+                    INSERT INTO EmailsFts(EmailsFts, rowid, Subject, BodyText, SenderName,
+                                         SenderAddress, ToAddresses, AttachmentNames, AttachmentText, Notes)
+                    SELECT 'delete', e.Id, e.Subject, e.BodyText, e.SenderName,
+                           e.SenderAddress, e.ToAddresses, {Names("e.Id")}, {Text("e.Id")}, e.Notes
+                    FROM Emails e WHERE e.Id = {before}.EmailId;
+                END;");
+            ExecuteNonQuery($@"
+                CREATE TRIGGER IF NOT EXISTS Attachments_a{char.ToLowerInvariant(change[0])} AFTER {change} ON Attachments BEGIN
+                    INSERT INTO EmailsFts(rowid, Subject, BodyText, SenderName, SenderAddress,
+                                         ToAddresses, AttachmentNames, AttachmentText, Notes)
+                    SELECT e.Id, e.Subject, e.BodyText, e.SenderName, e.SenderAddress,
+                           e.ToAddresses, {Names("e.Id")}, {Text("e.Id")}, e.Notes
+                    FROM Emails e WHERE e.Id = {after}.EmailId;
+                END;");
+        }
     }
 
     private void CreateIndexes()
@@ -666,23 +696,22 @@ public class DatabaseService : IEmailRepository, IDisposable
         {
             using var deleteCmd = _connection!.CreateCommand();
             // An external-content FTS5 table only removes tokens when the 'delete' row carries the
-            // same values that were indexed. The Emails_ai/Emails_au triggers index '' for both
-            // attachment columns, so '' is passed here too. After this method has run once for an
-            // email, its FTS entry holds the real attachment names and text, and a later delete
-            // with '' no longer matches those tokens exactly.
+            // same values that were indexed. The triggers keep the attachment columns of the entry
+            // in step with the Attachments table, so the names and text read above are those
+            // values.
             deleteCmd.CommandText = @"
                         INSERT INTO EmailsFts(EmailsFts, rowid, Subject, BodyText, SenderName,
                                              SenderAddress, ToAddresses, AttachmentNames, AttachmentText, Notes)
                         SELECT 'delete', Id, Subject, BodyText, SenderName, SenderAddress,
-                               ToAddresses, '', '', COALESCE(Notes, '')
+                               ToAddresses, @Names, @Text, COALESCE(Notes, '')
                         FROM Emails WHERE Id = @Id;";
             deleteCmd.Parameters.AddWithValue("@Id", emailId);
+            deleteCmd.Parameters.AddWithValue("@Names", attachmentNames);
+            deleteCmd.Parameters.AddWithValue("@Text", attachmentText);
             deleteCmd.ExecuteNonQuery();
 
             using var insertCmd = _connection!.CreateCommand();
-            // The attachment columns are filled only here and in RebuildFtsIndex; every Emails
-            // INSERT or UPDATE trigger resets them to ''. Any change to an email row therefore
-            // needs this method called again afterwards, or attachment terms stop matching.
+            // The attachment columns get the same values as in RebuildFtsIndex and the triggers.
             insertCmd.CommandText = @"
                         INSERT INTO EmailsFts(rowid, Subject, BodyText, SenderName, SenderAddress,
                                              ToAddresses, AttachmentNames, AttachmentText, Notes)
@@ -1368,6 +1397,7 @@ public class DatabaseService : IEmailRepository, IDisposable
                         @CleanSubject != ''
                         AND (
                             e.Subject = @OrigSubject
+                            OR e.Subject = @CleanSubject
                             OR e.Subject LIKE @SubjectRe1
                             OR e.Subject LIKE @SubjectRe2
                             OR e.Subject LIKE @SubjectAw1
@@ -1527,15 +1557,9 @@ public class DatabaseService : IEmailRepository, IDisposable
 
     private static string EscapeFts(string term)
     {
-        // Quotes are doubled to stay valid inside the surrounding "…" phrase. Leading dots are
-        // removed.
+        // Quotes are doubled to stay valid inside the surrounding "…" phrase, where operators
+        // such as '-' or AND are plain text already. Leading dots are removed.
         term = term.Replace("\"", "\"\"").TrimStart('.');
-        if (term.IndexOfAny(new[] { '(', ')', '^', '+', '-' }) >= 0)
-            term = "\"" + term + "\"";
-        if (term.Equals("AND", StringComparison.OrdinalIgnoreCase)
-            || term.Equals("OR", StringComparison.OrdinalIgnoreCase)
-            || term.Equals("NOT", StringComparison.OrdinalIgnoreCase))
-            term = "\"" + term + "\"";
         return term;
     }
 

@@ -13,13 +13,18 @@ public class ArchiveTests
     {
         using var archive = new Archive();
         var first = archive.Import(Mail.Create("anna@example.org", "bob@example.net", "Pläne", "Grundrisszeichnung")
-            .WithAttachments(("plan.pdf", new byte[10])));
+            .WithAttachments(("plan.pdf", new byte[10]), ("schnitt.pdf", new byte[10])));
         var second = archive.Import(Mail.Create("anna@example.org", "bob@example.net", "Zwei", "Text"));
         var third = archive.Import(Mail.Create("anna@example.org", "bob@example.net", "Drei", "Text"));
+        // Notes and a file name stored again, as a re-sync does, leave the attachment names in the index.
+        archive.Db.SaveNotes(first.Id, "Rückfrage", null);
+        archive.Db.UpdateEmlFileName(first.Id, first.EmlFileName, first.FileSize);
+        Assert.Equal(first.Id, Assert.Single(archive.Db.Search("plan")).Id);
 
         Assert.Equal(first.EmlFileName, archive.Db.DeleteEmail(first.Id));
         Assert.Empty(archive.Db.GetAttachmentsByEmailId(first.Id));
         Assert.Empty(archive.Db.Search("Grundrisszeichnung"));
+        Assert.Empty(archive.Db.Search("plan"));
         Assert.Equal(new[] { second.EmlFileName, third.EmlFileName }, archive.Db.DeleteEmails(new[] { second.Id, third.Id }));
         Assert.Equal(0, archive.Db.GetEmailCount());
     }

@@ -40,12 +40,13 @@ public class SearchTests
     {
         using var archive = new Archive();
         var offer = Store(archive, "anna@example.org", "bob@example.net", "Dachsanierung Angebot", "Ziegel rot", new DateTime(2024, 3, 5));
-        var bill = Store(archive, "anna@example.org", "bob@example.net", "Dachsanierung Rechnung", "Betrag", new DateTime(2024, 3, 6));
+        var bill = Store(archive, "anna@example.org", "bob@example.net", "Dachsanierung Rechnung", "Betrag laut Kosten-Voranschlag", new DateTime(2024, 3, 6));
 
         Assert.Equal(new[] { offer.Id }, Ids(archive, new SearchFilter { SearchText = "dachsanierung angebot" }));
         Assert.Equal(new[] { bill.Id }, Ids(archive, new SearchFilter { SearchText = "Dachs Rechn" }));
         Assert.Equal(new[] { offer.Id }, Ids(archive, new SearchFilter { SearchText = "ch zi" }));
         Assert.Empty(Ids(archive, new SearchFilter { SearchText = "sanierung" }));
+        Assert.Equal(new[] { bill.Id }, Ids(archive, new SearchFilter { SearchText = "Kosten-Voranschlag" }));
     }
 
     [Fact]
