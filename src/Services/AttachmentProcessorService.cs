@@ -268,7 +268,7 @@ namespace MyMailFinder.Services
 
             try
             {
-                var http = new HttpClient { Timeout = TimeSpan.FromMinutes(3) };
+                using var http = new HttpClient { Timeout = TimeSpan.FromMinutes(3) };
                 http.DefaultRequestHeaders.Authorization =
                     new AuthenticationHeaderValue("Bearer", ApiJwtToken);
 
@@ -280,7 +280,7 @@ namespace MyMailFinder.Services
                     fileBytesB64 = Convert.ToBase64String(dateiBytes)
                 };
 
-                var response = await http.PostAsJsonAsync(
+                using var response = await http.PostAsJsonAsync(
                     ApiBaseUrl.TrimEnd('/') + "/api/ocr/analyze", payload, ct);
 
                 if (!response.IsSuccessStatusCode)

@@ -246,7 +246,8 @@ public static class AttachmentTextExtractor
 
     private static string GetXlsxCellValue(DocumentFormat.OpenXml.Spreadsheet.Cell cell, string[] shared)
     {
-        if (cell.CellValue == null) return string.Empty;
+        // Inline-string cells keep their text in <is> instead of a CellValue.
+        if (cell.CellValue == null) return cell.InlineString?.InnerText ?? string.Empty;
         var val = cell.CellValue.Text;
         // The index is checked against the shared table length, so a bad index returns the raw
         // value instead of throwing.

@@ -23,9 +23,10 @@ public class EmailImportService
     // Importiert eine einzelne .eml-Datei und kopiert sie in den lokalen Speicher
     public Email? ImportEmlFile(string filePath, long accountId, string accountEmail)
     {
+        Email? email = null;
         try
         {
-            var email = _parser.ParseEmlFile(filePath, accountId, accountEmail);
+            email = _parser.ParseEmlFile(filePath, accountId, accountEmail);
 
             // Duplikat-Check
             if (_db.InsertEmail(email) == 0)
@@ -36,8 +37,8 @@ public class EmailImportService
             // EML-Datei lokal speichern mit ID im Dateinamen
             email.EmlFileName = email.GenerateFileNameWithId();
             var destPath = Path.Combine(_emlStoragePath, email.EmlFileName);
-            // Overwrites an existing file with the same name. If the copy fails, the database row
-            // stays, but the catch still reports the file as skipped.
+            // Overwrites an existing file with the same name. If the copy fails, the catch removes
+            // the database row again.
             File.Copy(filePath, destPath, true);
 
             // Dateigröße aktualisieren
@@ -57,8 +58,14 @@ public class EmailImportService
         }
         catch (Exception)
         {
-            // Any failure counts as skipped in the directory import, with no difference from a
-            // duplicate.
+            // A file that cannot be read counts as skipped, like a duplicate. A failure after the
+            // row was inserted removes the row and its attachments again, so no mail is left
+            // without its stored file and a later import can take it, and goes to the caller.
+            if (email is { Id: > 0 })
+            {
+                _db.DeleteEmail(email.Id);
+                throw;
+            }
             return null;
         }
     }
@@ -141,10 +148,10 @@ public class EmailImportService
                     if (!originalPath.Equals(newPath, StringComparison.OrdinalIgnoreCase))
                     {
                         // Namenskollisionen auffangen
-                        if (File.Exists(newPath))
+                        while (File.Exists(newPath))
                         {
                             // Adding the loop index keeps the name unique, because each index is
-                            // used only once in a run.
+                            // used only once in a run; a name left by an earlier run gets it again.
                             newFileName = $"{Path.GetFileNameWithoutExtension(newFileName)}_{i}.eml";
                             newPath = Path.Combine(_emlStoragePath, newFileName);
                         }

@@ -184,7 +184,9 @@ public class EmlParserService
             if (lastSemicolon >= 0)
             {
                 var timestampStr = value.Substring(lastSemicolon + 1).Trim();
-                if (DateTimeOffset.TryParse(timestampStr, out var dto))
+                // MimeKit reads the RFC 5322 form with English names and a trailing zone comment
+                // such as "(CET)", whatever the current culture.
+                if (MimeKit.Utils.DateUtils.TryParse(timestampStr, out var dto))
                 {
                     var utcDate = dto.UtcDateTime;
                     if (utcDate.Year >= 1980 && utcDate.Year <= DateTime.UtcNow.Year + 1)
@@ -217,10 +219,10 @@ public class EmlParserService
         var text = Regex.Replace(html, @"<(style|script)[^>]*>.*?</\1>", "",
             RegexOptions.IgnoreCase | RegexOptions.Singleline);
         // Replace block elements with newlines
-        text = Regex.Replace(text, @"<br\s*/?>", "\n");
+        text = Regex.Replace(text, @"<br\s*/?>", "\n", RegexOptions.IgnoreCase);
         // Closing block tags become line breaks before all tags are stripped, otherwise paragraphs
         // would run together.
-        text = Regex.Replace(text, @"</(p|div|tr|li)>", "\n");
+        text = Regex.Replace(text, @"</(p|div|tr|li)>", "\n", RegexOptions.IgnoreCase);
         // Strip remaining tags
         text = Regex.Replace(text, @"<[^>]+>", "");
         // Decode HTML entities

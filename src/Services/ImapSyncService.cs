@@ -45,7 +45,8 @@ public class ImapSyncService : IDisposable
         if (_isSyncing) return;
 
         // The source is linked to the caller's token so that both CancelSync and the external
-        // token stop the run. A new source replaces the old one on each run.
+        // token stop the run. A new source replaces the old one on each run, which is disposed.
+        _syncCts?.Dispose();
         _syncCts = CancellationTokenSource.CreateLinkedTokenSource(externalCt);
         _isSyncing = true;
 
@@ -94,7 +95,7 @@ public class ImapSyncService : IDisposable
         await client.ConnectAsync(
             account.ImapServer,
             account.ImapPort,
-            account.UseSsl ? SecureSocketOptions.SslOnConnect : SecureSocketOptions.StartTlsWhenAvailable,
+            account.UseSsl ? SecureSocketOptions.SslOnConnect : SecureSocketOptions.StartTls,
             ct);
 
         // XOAUTH2 und NTLM entfernen
@@ -212,9 +213,9 @@ public class ImapSyncService : IDisposable
         }
         catch
         {
-            // Fallback: Alle UIDs über Index-Range
+            // Fallback: die UIDs aller Nachrichten per FETCH
             uids = folder.Count > 0
-                ? Enumerable.Range(0, folder.Count).Select(i => new UniqueId((uint)i + 1)).ToList()
+                ? (await folder.FetchAsync(0, -1, MessageSummaryItems.UniqueId, ct)).Select(m => m.UniqueId).ToList()
                 : new List<UniqueId>();
         }
         // Only UIDs above the stored high-water mark count as new. A stored value of 0, or a
@@ -235,6 +236,7 @@ public class ImapSyncService : IDisposable
         var maxUidValue = lastUidValue;
         int importedCount = 0;
         int skippedCount = 0;
+        bool failed = false;
 
         // In Batches verarbeiten (50 Nachrichten pro Batch)
         for (int i = 0; i < newUids.Count; i += 50)
@@ -286,11 +288,13 @@ public class ImapSyncService : IDisposable
                 catch (Exception)
                 {
                     skippedCount++;
+                    failed = true;
                 }
 
-                // The high-water mark advances for every UID handled, including skipped and failed
-                // messages, so a message that threw is not fetched again on later runs.
-                if (msgUid.Id > maxUidValue)
+                // The high-water mark advances for every UID handled up to the first message that
+                // threw, so that message and those after it are fetched again on the next run;
+                // the ones already stored are then skipped as existing.
+                if (!failed && msgUid.Id > maxUidValue)
                     maxUidValue = msgUid.Id;
 
                 // This gives a 1-based position across all batches. Example: i = 50 and the third
@@ -326,8 +330,8 @@ public class ImapSyncService : IDisposable
         else if (folderName.Equals("Drafts", StringComparison.OrdinalIgnoreCase)) variants = draftsVariants;
         else return null;
 
-        // Wildcard-Suche
-        var folders = await client.GetFolder(client.PersonalNamespaces[0]).GetSubfoldersAsync(false, ct);
+        // Wildcard-Suche über alle Ebenen, auch verschachtelte Ordner wie "INBOX.Sent"
+        var folders = await client.GetFoldersAsync(client.PersonalNamespaces[0], cancellationToken: ct);
         foreach (var variant in variants)
         {
             try
@@ -367,14 +371,18 @@ public class ImapSyncService : IDisposable
             using var client = new ImapClient();
 
             await client.ConnectAsync(server, port,
-                useSsl ? SecureSocketOptions.SslOnConnect : SecureSocketOptions.StartTlsWhenAvailable, ct);
+                useSsl ? SecureSocketOptions.SslOnConnect : SecureSocketOptions.StartTls, ct);
             result.ConnectOk = true;
 
             // XOAUTH2 wird immer angeboten – für Basic-Server bringt das nur Ablehnung. Vor Authenticate entfernen.
             client.AuthenticationMechanisms.Remove("XOAUTH2");
             client.AuthenticationMechanisms.Remove("NTLM");
 
-            await client.AuthenticateAsync(username, password, ct);
+            // For OAuth2 the password field carries the access token, as in AuthenticateOAuth2Async.
+            if (authType == AuthType.OAuth2)
+                await client.AuthenticateAsync(new SaslMechanismOAuth2(username, password), ct);
+            else
+                await client.AuthenticateAsync(username, password, ct);
             result.AuthOk = true;
 
             // Root-Ordner-Hierarchie
@@ -382,7 +390,9 @@ public class ImapSyncService : IDisposable
 
             // Message-Counts überspringen: auf Shared-Mailboxen mit grossen Archiv-Ordnern kann folder.Count
             // ewig dauern (einige grosse Archivordner blocken STATUS-Befehl). Erst beim Sync relevant.
-            result.Folders = folders.Select(f => new FolderInfo
+            // INBOX comes from the listing on many servers and is added below with its count.
+            result.Folders = folders.Where(f => !f.FullName.Equals("INBOX", StringComparison.OrdinalIgnoreCase))
+                                    .Select(f => new FolderInfo
             {
                 FullName = f.FullName,
                 Name = f.Name,
@@ -390,6 +400,7 @@ public class ImapSyncService : IDisposable
             }).ToList();
 
             // INBOX is put first, and it is the only entry with a message count.
+            await client.Inbox.StatusAsync(StatusItems.Count, ct);
             result.Folders.Insert(0, new FolderInfo
             {
                 FullName = "INBOX",
@@ -434,7 +445,7 @@ public class ImapSyncService : IDisposable
         using var client = new ImapClient();
 
         await client.ConnectAsync(account.ImapServer, account.ImapPort,
-            account.UseSsl ? SecureSocketOptions.SslOnConnect : SecureSocketOptions.StartTlsWhenAvailable, ct);
+            account.UseSsl ? SecureSocketOptions.SslOnConnect : SecureSocketOptions.StartTls, ct);
         client.AuthenticationMechanisms.Remove("XOAUTH2");
         client.AuthenticationMechanisms.Remove("NTLM");
 

@@ -80,14 +80,14 @@ public class AttachmentTests
         }
 
         var docx = AttachmentTextExtractor.ExtractText(Write("a.docx", Documents.Docx("Dachrinne erneuern")));
-        var xlsx = AttachmentTextExtractor.ExtractText(Write("b.xlsx", Documents.Xlsx("Kostenstelle", 4711)));
+        var xlsx = AttachmentTextExtractor.ExtractText(Write("b.xlsx", Documents.Xlsx("Kostenstelle", 4711, "Umlage")));
         var xls = AttachmentTextExtractor.ExtractText(Write("c.xls", Documents.Xls("Heizkörper", 12)));
         var txt = AttachmentTextExtractor.ExtractText(Write("d.txt", Encoding.UTF8.GetBytes("Zählerstand 1234\n")));
         var pdf = AttachmentTextExtractor.ExtractText(Write("e.pdf", Documents.Pdf("Wartungsvertrag fuer die Heizungsanlage im Keller")));
 
         Assert.All(new[] { docx, xlsx, xls, txt, pdf }, r => Assert.True(r.Success && r.IsLocal, r.Error));
         Assert.Equal("Dachrinne erneuern", docx.Text);
-        Assert.Equal("Kostenstelle 4711", xlsx.Text);
+        Assert.Equal("Kostenstelle 4711 Umlage", xlsx.Text);
         Assert.Equal("Heizkörper 12 Ja", xls.Text);
         Assert.Equal("Zählerstand 1234\n", txt.Text);
         Assert.Equal("Wartungsvertrag fuer die Heizungsanlage im Keller", pdf.Text);

@@ -22,8 +22,8 @@ public static class Documents
         return stream.ToArray();
     }
 
-    /// <summary>One sheet: a shared-string cell and a number cell.</summary>
-    public static byte[] Xlsx(string sharedText, int number)
+    /// <summary>One sheet: a shared-string cell, a number cell and an inline-string cell.</summary>
+    public static byte[] Xlsx(string sharedText, int number, string inlineText)
     {
         using var stream = new MemoryStream();
         using (var doc = SpreadsheetDocument.Create(stream, DocumentFormat.OpenXml.SpreadsheetDocumentType.Workbook))
@@ -33,7 +33,8 @@ public static class Documents
             var sheet = workbook.AddNewPart<WorksheetPart>();
             sheet.Worksheet = new X.Worksheet(new X.SheetData(new X.Row(
                 new X.Cell { DataType = X.CellValues.SharedString, CellValue = new X.CellValue("0") },
-                new X.Cell { CellValue = new X.CellValue(number.ToString()) })));
+                new X.Cell { CellValue = new X.CellValue(number.ToString()) },
+                new X.Cell { DataType = X.CellValues.InlineString, InlineString = new X.InlineString(new X.Text(inlineText)) })));
             workbook.AddNewPart<SharedStringTablePart>().SharedStringTable =
                 new X.SharedStringTable(new X.SharedStringItem(new X.Text(sharedText)));
             workbook.Workbook.AppendChild(new X.Sheets(new X.Sheet { Id = workbook.GetIdOfPart(sheet), SheetId = 1, Name = "Tabelle1" }));

@@ -1,6 +1,8 @@
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using MailKit;
 using MailKit.Net.Imap;
 using MailKit.Search;
@@ -11,7 +13,8 @@ namespace MyMailFinder.Tests;
 
 /// <summary>
 /// A real IMAP server for the tests: Debian's dovecot, started with tests' own config on a free port
-/// of 127.0.0.1, one user, maildir in a temporary folder owned by an unprivileged mail user.
+/// of 127.0.0.1, one user, maildir in a temporary folder owned by an unprivileged mail user. It offers
+/// STARTTLS with a certificate for 127.0.0.1 that the test run trusts while the server runs.
 /// </summary>
 public sealed class DovecotServer : IDisposable
 {
@@ -22,6 +25,7 @@ public sealed class DovecotServer : IDisposable
     private readonly TempDir _dir = new();
     private readonly string _config;
     private readonly Process _process;
+    private readonly X509Certificate2 _certificate;
 
     public int Port { get; } = FreePort();
 
@@ -34,6 +38,21 @@ public sealed class DovecotServer : IDisposable
         File.SetUnixFileMode(mail, (UnixFileMode)0b111_111_111);
         // dovecot refuses uid 0 for mail, so the mailbox belongs to nobody.
         File.WriteAllText(Path.Combine(root, "passwd"), $"{User}:{{PLAIN}}{Password}:65534:65534::{mail}/{User}::\n");
+        using (var key = RSA.Create(2048))
+        {
+            var request = new CertificateRequest("CN=127.0.0.1", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+            var names = new SubjectAlternativeNameBuilder();
+            names.AddIpAddress(IPAddress.Loopback);
+            request.CertificateExtensions.Add(names.Build());
+            _certificate = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(1));
+            File.WriteAllText(Path.Combine(root, "cert.pem"), _certificate.ExportCertificatePem());
+            File.WriteAllText(Path.Combine(root, "key.pem"), key.ExportPkcs8PrivateKeyPem());
+        }
+        using (var trusted = new X509Store(StoreName.Root, StoreLocation.CurrentUser))
+        {
+            trusted.Open(OpenFlags.ReadWrite);
+            trusted.Add(_certificate);
+        }
         _config = Path.Combine(root, "dovecot.conf");
         File.WriteAllText(_config, File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "dovecot.conf"))
             .Replace("{ROOT}", root).Replace("{PORT}", Port.ToString()));
@@ -121,6 +140,11 @@ public sealed class DovecotServer : IDisposable
         catch { }
         if (!_process.HasExited)
             _process.Kill(true);
+        using (var trusted = new X509Store(StoreName.Root, StoreLocation.CurrentUser))
+        {
+            trusted.Open(OpenFlags.ReadWrite);
+            trusted.Remove(_certificate);
+        }
         _dir.Dispose();
     }
 }

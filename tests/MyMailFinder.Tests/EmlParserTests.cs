@@ -15,7 +15,7 @@ public class EmlParserTests
     public void TakesTheFieldsOfTheMessage()
     {
         var email = Parse("""
-            Received: from mx.example.com by mail.example.org; Tue, 05 Mar 2024 11:30:00 +0100
+            Received: from mx.example.com by mail.example.org; Tue, 05 Mar 2024 11:30:00 +0100 (CET)
             From: Anna Berg <anna@example.com>
             To: Ich <ich@example.org>, bob@example.net
             Cc: Carl <carl@example.net>

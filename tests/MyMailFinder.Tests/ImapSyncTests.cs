@@ -1,3 +1,5 @@
+using System.Net;
+using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
@@ -54,15 +56,27 @@ public class ImapSyncTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task ConnectionTestTellsAWrongPasswordFromAClosedPort()
+    public async Task ConnectionTestTellsAWrongPasswordFromAClosedPortAndAServerWithoutTls()
     {
         using var archive = new Archive();
         var sync = new ImapSyncService(archive.Db, archive.Parser, archive.Storage);
+        var plainServer = new TcpListener(IPAddress.Loopback, 0);
+        plainServer.Start();
+        var plainServerHeard = Task.Run(async () =>
+        {
+            using var peer = await plainServer.AcceptTcpClientAsync();
+            using var stream = peer.GetStream();
+            await stream.WriteAsync(Encoding.ASCII.GetBytes("* OK [CAPABILITY IMAP4rev1 AUTH=PLAIN] bereit\r\n"));
+            return await new StreamReader(stream).ReadLineAsync();
+        });
 
         var wrongPassword = await sync.TestConnectionAsync(DovecotServer.Host, _server.Port, false,
             DovecotServer.User, "falsch", AuthType.Password);
         var closedPort = await sync.TestConnectionAsync(DovecotServer.Host, DovecotServer.FreePort(), false,
             DovecotServer.User, DovecotServer.Password, AuthType.Password);
+        var withoutTls = await sync.TestConnectionAsync(DovecotServer.Host, ((IPEndPoint)plainServer.LocalEndpoint).Port, false,
+            DovecotServer.User, DovecotServer.Password, AuthType.Password);
+        plainServer.Stop();
 
         Assert.False(wrongPassword.Success);
         Assert.True(wrongPassword.ConnectOk);
@@ -70,6 +84,9 @@ public class ImapSyncTests : IAsyncLifetime
         Assert.False(string.IsNullOrEmpty(wrongPassword.ErrorMessage));
         Assert.False(closedPort.ConnectOk);
         Assert.False(closedPort.AuthOk);
+        // Without STARTTLS nothing is sent, so the password never travels in clear text.
+        Assert.False(withoutTls.ConnectOk);
+        Assert.Null(await plainServerHeard);
     }
 
     [Fact]

@@ -39,7 +39,7 @@ public class ImportTests
     }
 
     [Fact]
-    public void ImportGivesNullForADuplicateAndForAFileThatCannotBeRead()
+    public void ImportGivesNullForADuplicateAndAnUnreadableFileAndLeavesNoRowWhenTheCopyFails()
     {
         using var archive = new Archive();
         var source = archive.Dir.File("quelle.eml");
@@ -49,6 +49,16 @@ public class ImportTests
         Assert.Null(archive.Importer.ImportEmlFile(source, archive.ManualAccountId, "manual@import"));
         Assert.Null(archive.Importer.ImportEmlFile(archive.Dir.File("fehlt.eml"), archive.ManualAccountId, "manual@import"));
         Assert.Equal(1, archive.Db.GetEmailCount());
+
+        // A folder stands where the copy of the next mail (Id 2) would go.
+        var blocked = archive.Dir.File("blockiert.eml");
+        Mail.Create("anna@example.org", "bob@example.org", "Zweimal", "Text").WriteTo(blocked);
+        var next = archive.Parser.ParseEmlFile(blocked, archive.ManualAccountId, "manual@import");
+        next.Id = 2;
+        Directory.CreateDirectory(Path.Combine(archive.Storage, next.GenerateFileNameWithId()));
+        Assert.ThrowsAny<Exception>(() => archive.Importer.ImportEmlFile(blocked, archive.ManualAccountId, "manual@import"));
+        Assert.Equal(1, archive.Db.GetEmailCount());
+        Assert.NotNull(archive.Importer.ImportEmlFile(blocked, archive.ManualAccountId, "manual@import"));
     }
 
     private sealed class ProgressLog : IProgress<ImportProgress>
