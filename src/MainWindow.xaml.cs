@@ -60,15 +60,7 @@ namespace MyMailFinder
 
         private async void Window_Loaded(object sender, RoutedEventArgs e)
         {
-            _syncService = new ImapSyncService(App.Database, App.Parser, AppConfig.EmlStoragePath);
-            _syncService.SyncProgress += (s, args) => Dispatcher.Invoke(() => txtStatus.Text = $"[{args.AccountEmail}] {args.Message}");
-            _syncService.SyncCompleted += (s, args) => Dispatcher.Invoke(() =>
-            {
-                txtStatus.Text = $"Sync abgeschlossen: {args.AccountEmail}";
-                if (!_isCustomView) LoadRecentEmails();
-                UpdateStats();
-            });
-            _syncService.SyncError += (s, args) => Dispatcher.Invoke(() => txtStatus.Text = $"Fehler bei {args.AccountEmail}: {args.ErrorMessage}");
+            _syncService = CreateSyncService();
 
             _htmlPreview = new HtmlPreviewService();
 
@@ -101,6 +93,21 @@ namespace MyMailFinder
             }
 
             SetupAutoSync();
+        }
+
+        /// <summary>Sync service on the current database, its progress shown in the status bar.</summary>
+        private ImapSyncService CreateSyncService()
+        {
+            var syncService = new ImapSyncService(App.Database, App.Parser, AppConfig.EmlStoragePath);
+            syncService.SyncProgress += (s, args) => Dispatcher.Invoke(() => txtStatus.Text = $"[{args.AccountEmail}] {args.Message}");
+            syncService.SyncCompleted += (s, args) => Dispatcher.Invoke(() =>
+            {
+                txtStatus.Text = $"Sync abgeschlossen: {args.AccountEmail}";
+                if (!_isCustomView) LoadRecentEmails();
+                UpdateStats();
+            });
+            syncService.SyncError += (s, args) => Dispatcher.Invoke(() => txtStatus.Text = $"Fehler bei {args.AccountEmail}: {args.ErrorMessage}");
+            return syncService;
         }
 
         private void Window_Closing(object sender, CancelEventArgs e)
@@ -435,12 +442,20 @@ namespace MyMailFinder
             if (dialog.ShowDialog() != true) return;
 
             int imported = 0, skipped = 0;
-            foreach (var file in dialog.FileNames)
+            try
             {
-                if (App.Importer.ImportEmlFile(file, accountId, "manual@import") != null)
-                    imported++;
-                else
-                    skipped++;
+                foreach (var file in dialog.FileNames)
+                {
+                    if (App.Importer.ImportEmlFile(file, accountId, "manual@import") != null)
+                        imported++;
+                    else
+                        skipped++;
+                }
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show($"Import-Fehler:\n{ex.Message}", "MyMail-Finder",
+                    MessageBoxButton.OK, MessageBoxImage.Error);
             }
             txtStatus.Text = $"Import: {imported} importiert, {skipped} übersprungen";
             LoadRecentEmails();
@@ -758,6 +773,8 @@ namespace MyMailFinder
                 var icon = System.Drawing.Icon.FromHandle(shfi.hIcon);
                 var bmp = icon.ToBitmap();
                 icon.Dispose();
+                // FromHandle does not own the handle that SHGetFileInfo returned.
+                DestroyIcon(shfi.hIcon);
 
                 using var mem = new MemoryStream();
                 bmp.Save(mem, System.Drawing.Imaging.ImageFormat.Png);
@@ -772,6 +789,9 @@ namespace MyMailFinder
             }
             catch { return null; }
         }
+
+        [DllImport("user32.dll")]
+        private static extern bool DestroyIcon(IntPtr hIcon);
 
         [DllImport("shell32.dll", CharSet = CharSet.Auto)]
         private static extern IntPtr SHGetFileInfo(string pszPath,
@@ -1030,6 +1050,9 @@ namespace MyMailFinder
                         "Datei gesperrt", MessageBoxButton.OK, MessageBoxImage.Warning);
                     App.Database = new DatabaseService(dbPath);
                     App.Database.Initialize();
+                    App.Importer = new EmailImportService(App.Database, App.Parser, AppConfig.EmlStoragePath);
+                    _syncService = CreateSyncService();
+                    SetupAutoSync();
                     return;
                 }
 
@@ -1039,7 +1062,7 @@ namespace MyMailFinder
                 App.License = new LicenseService(AppConfig.ApiBaseUrl);
                 await App.License.GetStatusAsync();
 
-                _syncService = new ImapSyncService(App.Database, App.Parser, AppConfig.EmlStoragePath);
+                _syncService = CreateSyncService();
             }
             catch (Exception ex)
             {
@@ -1078,6 +1101,7 @@ namespace MyMailFinder
             {
                 btnSync.IsEnabled = true;
                 btnImport.IsEnabled = true;
+                SetupAutoSync();
                 LoadRecentEmails();
                 UpdateStats();
                 PopulateFilterDropdowns();
