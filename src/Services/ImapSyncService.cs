@@ -249,10 +249,11 @@ public class ImapSyncService : IDisposable
             {
                 ct.ThrowIfCancellationRequested();
 
+                Email? email = null;
                 try
                 {
                     var message = await folder.GetMessageAsync(msgUid, ct);
-                    var email = _parser.ParseMimeMessage(message, account.Id, account.EmailAddress);
+                    email = _parser.ParseMimeMessage(message, account.Id, account.EmailAddress);
                     email.Folder = folder.FullName;
 
                     // Netto-new: Prüfe ob Nachricht bereits existiert
@@ -287,6 +288,10 @@ public class ImapSyncService : IDisposable
                 }
                 catch (Exception)
                 {
+                    // A row whose file could not be written is removed again, so that the next run
+                    // stores the message whole.
+                    if (email is { Id: > 0 })
+                        _db.DeleteEmail(email.Id);
                     skippedCount++;
                     failed = true;
                 }

@@ -152,6 +152,28 @@ public class ImapSyncTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task AMessageThatCouldNotBeStoredIsStoredByTheNextSync()
+    {
+        using var archive = new Archive();
+        var account = SaveAccount(archive, DovecotServer.User, folders: "INBOX");
+        var message = Mail.Create("kunde@example.com", DovecotServer.User, "Anfrage", "Text");
+        await _server.AppendAsync("INBOX", message);
+        // A folder stands where the .eml of the first mail (Id 1) would go.
+        var first = archive.Parser.ParseMimeMessage(message, account.Id, account.EmailAddress);
+        first.Id = 1;
+        var blocker = Directory.CreateDirectory(Path.Combine(archive.Storage, first.GenerateFileNameWithId()));
+        var sync = new ImapSyncService(archive.Db, archive.Parser, archive.Storage);
+
+        await sync.SyncAllAsync();
+        Assert.Equal(0, archive.Db.GetEmailCount());
+        blocker.Delete();
+        await sync.SyncAllAsync();
+
+        var stored = Assert.Single(archive.Db.GetRecentEmails(10));
+        Assert.True(File.Exists(Path.Combine(archive.Storage, stored.EmlFileName)));
+    }
+
+    [Fact]
     public async Task DeleteFromServerRemovesTheMessageFromTheFolderItIsIn()
     {
         using var archive = new Archive();
