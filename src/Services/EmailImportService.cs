@@ -59,8 +59,8 @@ public class EmailImportService
         catch (Exception)
         {
             // A file that cannot be read counts as skipped, like a duplicate. A failure after the
-            // row was inserted removes the row and its attachments again, so no mail is left
-            // without its stored file and a later import can take it, and goes to the caller.
+            // row was inserted removes the row and its attachments again, so that no mail is left
+            // without its stored file and a later import can take it; that error goes to the caller.
             if (email is { Id: > 0 })
             {
                 _db.DeleteEmail(email.Id);
